@@ -52,16 +52,10 @@ internal unsafe partial class Module1
         Set(&manager->noahLinkWirelessDevice, CPDevice.Open(nlwpath));
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    internal static void Manager_Close(Manager* manager)
-    {
-        Deref(&manager->noahLinkWirelessDevice).Close();
-    }
-
     internal static void Manager_Destruct(Manager* manager)
     {
         if (Manager_IsOpen(manager))
-            Manager_Close(manager);
+            Deref(&manager->noahLinkWirelessDevice).Close();
         if (Get(&manager->resolveHandler) != null)
             AppDomain.CurrentDomain.AssemblyResolve -= Get(&manager->resolveHandler);
 
@@ -73,6 +67,15 @@ internal unsafe partial class Module1
 
     internal static NoahLinkAdaptor* NoahLinkAdaptor_Construct(NoahLinkAdaptor* adaptor, IBleDevice device, ICPDevice noahLinkWirelessDevice)
     {
+        string identity = device.Address;
+        string name = device.Name;
+        if (File.Exists(AddressDeviceFileName(device)))
+        {
+            DeviceIdentity deviceIdentity = ReadDeviceIdentityByDevice(device);
+            identity = deviceIdentity.Identity;
+            name = deviceIdentity.Name;
+        }
+
         Set(Alloc(&adaptor->noahLinkWirelessDevice), noahLinkWirelessDevice);
         Set(Alloc(&adaptor->device), device);
         Set(Alloc(&adaptor->semaphore), new SemaphoreSlim(0));
@@ -94,14 +97,6 @@ internal unsafe partial class Module1
         Set(Alloc(&adaptor->writeNoResponseUuid), new Uuid("5a1f0004-8b2c-4d3e-9f40-4e4f41484c4b"));
         Set(Alloc(&adaptor->read2Uuid), new Uuid("5a1f0005-8b2c-4d3e-9f40-4e4f41484c4b"));
 
-        string identity = device.Address;
-        string name = device.Name;
-        if (File.Exists(AddressDeviceFileName(device)))
-        {
-            DeviceIdentity deviceIdentity = ReadDeviceIdentityByDevice(device);
-            identity = deviceIdentity.Identity;
-            name = deviceIdentity.Name;
-        }
         adaptor->identity = StrDup(identity);
         adaptor->name = StrDup(name);
 

@@ -2,7 +2,6 @@
  * The build compiles this file with gcc under each of those names into the folder of every program
  * that runs NoahLinkLib. It defines only what libc lacks and the library calls; malloc, free and
  * memmove are found in libc through it. */
-#include <stdlib.h>
 #include <string.h>
 
 char *_strdup(const char *s) { return strdup(s); }

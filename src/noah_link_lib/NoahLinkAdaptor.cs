@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
@@ -145,7 +145,9 @@ internal unsafe partial class Module1
             var characteristic = Deref(&adaptor->device).Services[Get(&adaptor->serviceUuid)].Characteristics[Get(&adaptor->read2Uuid)];
             if (characteristic != null)
             {
+                // A fresh receive: no frame begun, no release left over from the last disconnect.
                 cobs_init(&adaptor->receiveCobs, adaptor->receiveBuffer, NoahLinkAdaptor.ReceiveBufferSize);
+                while (Get(&adaptor->semaphore).Wait(0)) { }
                 var characteristicCallBack = new CharacteristicCallBack(adaptor, characteristic);
                 characteristic.EnableNotification(characteristicCallBack.Notified);
                 Get(&adaptor->characteristicHandler).Add(characteristicCallBack);

@@ -228,9 +228,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static object GetLockObject()
     {
-        if (lockHandle != null)
-            return GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
-        return null;
+        ValueType handle = GetLockHandle();
+        return handle != null ? ((GCHandle)handle).Target : null;
     }
 
     [SecurityCritical]
@@ -242,7 +241,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static void DestroyLock()
     {
-        GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+        ((GCHandle)GetLockHandle()).Free();
         lockHandle = null;
     }
 }

@@ -40,7 +40,7 @@ internal static unsafe class Program
         sbyte* service = CString("5a1f0100-8b2c-4d3e-9f40-4e4f41484c4b");
         sbyte* characteristic = CString("5a1f0101-8b2c-4d3e-9f40-4e4f41484c4b");
         byte[] text = Encoding.UTF8.GetBytes(args[2]);
-        byte* received = stackalloc byte[4096];
+        byte* received = stackalloc byte[Math.Max(4096, text.Length + 1)];
         BleError error;
 
         void* manager = Module1.BleNoahLinkManager_GetSharedInstance(nlwpath);

@@ -291,7 +291,7 @@ internal unsafe partial class Module1
                     n--;
                 }
             }
-            Deref(&adaptor->noahLinkWirelessDevice).LED.SetLeds(LedPattern.Failed);
+            Deref(&adaptor->noahLinkWirelessDevice).LED.SetLeds(LedPattern.Connected);
             *error = BleError.None;
         }
         catch (Exception)
@@ -1295,7 +1295,7 @@ internal unsafe partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            var bytes = new IntPtr(*__pexit_list_size * 4 + 8);
+                            var bytes = new IntPtr(*__pexit_list_size * 4 + 16);
 
                             IntPtr pBytes = new IntPtr(ponexitbegin_e);
                             IntPtr newBlock = Marshal.ReAllocHGlobal(pBytes, bytes);

@@ -21,6 +21,7 @@ namespace NoahLinkLib.Tests
                 Module1.BleNoahLinkCommunicationAdaptor_Receive(adaptor, r, 5, &error);
                 Assert.Equal(BleError.None, error);
                 Assert.Equal(new byte[] { 0x42, 1, 2, 3, 4 }, received);
+                Assert.Equal("Connected", Target(adaptor->noahLinkWirelessDevice.handle).LED.Pattern.ToString());
 
                 Module1.BleNoahLinkCommunicationAdaptor_Receive(adaptor, r, 1, &error);
             }

@@ -64,52 +64,52 @@ internal unsafe partial class Module1
     [DllImport("ucrtbase.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void free(void* p0);
+    internal static extern void free(void* memory);
 
     [DllImport("vcruntime140.dll", EntryPoint = "_CxxThrowException", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+    internal static extern void _CxxThrowException(void* exceptionObject, _s__ThrowInfo* throwInfo);
 
     [DllImport("ucrtbase.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void delete(void* p0, uint p1);
+    internal static extern void delete(void* memory, uint size);
 
     [DllImport("ucrtbase.dll", EntryPoint = "_strdup", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern sbyte* _strdup(sbyte* p0);
+    internal static extern sbyte* _strdup(sbyte* value);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__std_exception_copy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
+    internal static extern void __std_exception_copy(__std_exception_data* from, __std_exception_data* to);
 
     [DllImport("ucrtbase.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void* @new(uint p0);
+    internal static extern void* @new(uint size);
 
     [DllImport("vcruntime140.dll", EntryPoint = "memmove", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void* memmove(void* p0, void* p1, uint p2);
+    internal static extern void* memmove(void* destination, void* source, uint count);
 
     [DllImport("ucrtbase.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void deleteArray(void* p0, uint p1);
+    internal static extern void deleteArray(void* memory, uint size);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__std_exception_destroy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void __std_exception_destroy(__std_exception_data* p0);
+    internal static extern void __std_exception_destroy(__std_exception_data* data);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__FrameUnwindFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+    internal static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__current_exception_context", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
@@ -139,7 +139,7 @@ internal unsafe partial class Module1
     [DllImport("KERNEL32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void Sleep(uint p0);
+    internal static extern void Sleep(uint milliseconds);
 
     [DllImport("ucrtbase.dll", EntryPoint = "abort", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.PreserveSig)]

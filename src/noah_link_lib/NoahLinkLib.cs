@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
@@ -242,8 +241,7 @@ internal unsafe partial class Module1
                 if (characteristic != null)
                 {
                     var writeData = new Byte[(int)n];
-                    IntPtr ptr = new IntPtr(data);
-                    Marshal.Copy(ptr, writeData, 0, (int)n);
+                    Marshal.Copy(new IntPtr(data), writeData, 0, (int)n);
                     if (characteristic.Uuid == Get(&adaptor->writeNoResponseUuid))
                         characteristic.WriteValueWithoutResponse(writeData);
                     else
@@ -311,9 +309,7 @@ internal unsafe partial class Module1
 
     internal static String AddressDeviceFileName(IBleDevice device)
     {
-        var subfilename = device.AddressType.ToString();
-        var filename = $"{device.Address}-{subfilename}.xml";
-        return filename;
+        return $"{device.Address}-{device.AddressType}.xml";
     }
 
     internal static DeviceIdentity ReadDeviceIdentityByDevice(IBleDevice device)
@@ -1132,9 +1128,7 @@ internal unsafe partial class Module1
             c->cobs_error = cobs_error_e.COBS_E_TRUNCATED;
 
         // Return value: 0 error, above 0 the length of the data into buf (excluding the terminating 0x00).
-        var payloadLenth = (c->cobs_error == cobs_error_e.COBS_E_NONE) ? actualLength : 0u;
-
-        return payloadLenth;
+        return (c->cobs_error == cobs_error_e.COBS_E_NONE) ? actualLength : 0u;
     }
 
     [SecurityCritical]
@@ -1144,7 +1138,7 @@ internal unsafe partial class Module1
     {
         EHExceptionRecord* pExcept = pExPtrs->ExceptionRecord;
 
-        if ((uint)pExcept->ExceptionCode != EH_EXCEPTION_NUMBER)
+        if (pExcept->ExceptionCode != EH_EXCEPTION_NUMBER)
         {
             return 0;
         }
@@ -1383,18 +1377,17 @@ internal unsafe partial class Module1
     [SecuritySafeCritical]
     internal static Guid FromGUID(_GUID* guid)
     {
-        Guid guidNet = new Guid(guid->Data1,
-                                guid->Data2,
-                                guid->Data3,
-                                guid->Data4[0],
-                                guid->Data4[1],
-                                guid->Data4[2],
-                                guid->Data4[3],
-                                guid->Data4[4],
-                                guid->Data4[5],
-                                guid->Data4[6],
-                                guid->Data4[7]);
-        return guidNet;
+        return new Guid(guid->Data1,
+                        guid->Data2,
+                        guid->Data3,
+                        guid->Data4[0],
+                        guid->Data4[1],
+                        guid->Data4[2],
+                        guid->Data4[3],
+                        guid->Data4[4],
+                        guid->Data4[5],
+                        guid->Data4[6],
+                        guid->Data4[7]);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

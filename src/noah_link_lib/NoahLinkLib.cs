@@ -995,11 +995,11 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static CpDeviceRoot* Set(CpDeviceRoot* _this, ICPDevice args)
+    internal static CpDeviceRoot* Set(CpDeviceRoot* _this, ICPDevice __value)
     {
         IntPtr lHandle = new IntPtr(_this->handle);
         var lGCHandle = (GCHandle)lHandle;
-        lGCHandle.Target = args;
+        lGCHandle.Target = __value;
         return _this;
     }
 
@@ -1040,11 +1040,11 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static BleDeviceRoot* Set(BleDeviceRoot* _this, IBleDevice args)
+    internal static BleDeviceRoot* Set(BleDeviceRoot* _this, IBleDevice __value)
     {
         IntPtr lHandle = new IntPtr(_this->handle);
         var lGCHandle = (GCHandle)lHandle;
-        lGCHandle.Target = args;
+        lGCHandle.Target = __value;
         return _this;
     }
 
@@ -1094,14 +1094,14 @@ internal unsafe partial class Module1
     }
 
     [SpecialName]
-    internal static UuidRoot* Assign(UuidRoot* tmp, UuidRoot* other)
+    internal static UuidRoot* Assign(UuidRoot* _this, UuidRoot* other)
     {
         IntPtr lHandle = new IntPtr(other->handle);
         var lGCHandle = (GCHandle)lHandle;
 
         IntPtr rHandle = (IntPtr)GCHandle.Alloc(lGCHandle.Target);
-        (*tmp).handle = rHandle.ToPointer();
-        return tmp;
+        _this->handle = rHandle.ToPointer();
+        return _this;
     }
 
     internal static void cobs_init(cobs_t* c, void* buf, UInt32 n)
@@ -1283,9 +1283,9 @@ internal unsafe partial class Module1
 
                             ponexitend_e = (delegate*<void>*)((nint)newBlock.ToPointer() + size);
                             ponexitbegin_e = (delegate*<void>*)newBlock.ToPointer();
-                            uint argSize = *__pexit_list_size;
-                            uint byteArgSize = 512u < argSize ? 512u : argSize;
-                            *__pexit_list_size = argSize + byteArgSize;
+                            uint listSize = *__pexit_list_size;
+                            uint addListSize = 512u < listSize ? 512u : listSize;
+                            *__pexit_list_size = listSize + addListSize;
                         }
                         catch (OutOfMemoryException)
                         {
@@ -1329,8 +1329,8 @@ internal unsafe partial class Module1
         int result = 0;
         if (InitializeExitLock())
         {
-            IntPtr lHandle = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(lHandle.ToPointer());
+            IntPtr block = Marshal.AllocHGlobal(128);
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(block.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32u;
             result = 1;
@@ -1345,8 +1345,8 @@ internal unsafe partial class Module1
     {
         if (InitializeExitLock())
         {
-            IntPtr lHandle = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(lHandle.ToPointer());
+            IntPtr block = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(block.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }

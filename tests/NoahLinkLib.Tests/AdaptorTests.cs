@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NoahLinkLib.Tests
 {
-    // Jobs 4, 5, 8 and 9: connect and disconnect, GATT read and write, the dongle unplugged, delete.
+    // Connect and disconnect, GATT read and write, the dongle unplugged, delete.
     public unsafe class AdaptorTests : Host
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NoahLinkLib.Tests
 {
-    // Jobs 6 and 7: the v1 command exchange, and the v2 exchange in COBS frames.
+    // The v1 command exchange, and the v2 exchange in COBS frames.
     public unsafe class ExchangeTests : Host
     {
         [Fact]

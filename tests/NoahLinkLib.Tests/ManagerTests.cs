@@ -6,21 +6,21 @@ using Xunit;
 
 namespace NoahLinkLib.Tests
 {
-    // Jobs 1 to 3: the shared manager, scanning, an adaptor and its queries; and the host example.
+    // The shared manager, scanning, an adaptor and its queries; and the host example.
     public unsafe class ManagerTests : Host
     {
         private static string Printed(Action action)
         {
             var output = new StringWriter();
-            TextWriter previous = System.Console.Out;
-            System.Console.SetOut(output);
+            TextWriter previous = Console.Out;
+            Console.SetOut(output);
             try
             {
                 action();
             }
             finally
             {
-                System.Console.SetOut(previous);
+                Console.SetOut(previous);
             }
             return output.ToString();
         }
@@ -110,7 +110,7 @@ namespace NoahLinkLib.Tests
 
         // In a process of its own, where the driver has not been loaded yet.
         [Fact]
-        public void HostExampleRunsTheJobs()
+        public void HostExampleRunsThroughTheApi()
         {
             var (exitCode, output) = RunHost(DriverFolder, V2Aid, "Hello, aid");
             Assert.Equal(0, exitCode);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NoahLinkLib.Tests
 {
-    // Job 10: the C++ runtime part's start-up and shut-down.
+    // The C++ runtime part's start-up and shut-down.
     public unsafe class ModuleTests
     {
         private static readonly List<string> calls = new List<string>();

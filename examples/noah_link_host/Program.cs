@@ -40,7 +40,8 @@ internal static unsafe class Program
         sbyte* service = CString("5a1f0100-8b2c-4d3e-9f40-4e4f41484c4b");
         sbyte* characteristic = CString("5a1f0101-8b2c-4d3e-9f40-4e4f41484c4b");
         byte[] text = Encoding.UTF8.GetBytes(args[2]);
-        byte* received = stackalloc byte[Math.Max(4096, text.Length + 1)];
+        uint size = (uint)Math.Max(4096, text.Length + 1);
+        byte* received = stackalloc byte[(int)size];
         BleError error;
 
         void* manager = Module1.BleNoahLinkManager_GetSharedInstance(nlwpath);
@@ -60,7 +61,7 @@ internal static unsafe class Program
         Console.WriteLine("identity: {0}", Text(Module1.BleNoahLinkCommunicationAdaptor_Identity(adaptor)));
         Console.WriteLine("name: {0}", Text(Module1.BleNoahLinkCommunicationAdaptor_Name(adaptor)));
         Console.WriteLine("rssi: {0}", Module1.BleNoahLinkCommunicationAdaptor_Rssi(adaptor));
-        uint n = Module1.BleNoahLinkCommunicationAdaptor_ManufacturingData(adaptor, received, 4096);
+        uint n = Module1.BleNoahLinkCommunicationAdaptor_ManufacturingData(adaptor, received, size);
         Console.WriteLine("manufacturing data: {0}", Convert.ToHexString(new ReadOnlySpan<byte>(received, (int)n)));
 
         var adaptorDelegate = new BleCommunicationAdaptorDelegate { didChangeState = &DidChangeState };
@@ -73,7 +74,7 @@ internal static unsafe class Program
         {
             Module1.BleNoahLinkCommunicationAdaptor_Write(adaptor, service, characteristic, data, (uint)text.Length, &error);
             Console.WriteLine("write: {0}", error);
-            n = Module1.BleNoahLinkCommunicationAdaptor_Read(adaptor, service, characteristic, received, 4096, &error);
+            n = Module1.BleNoahLinkCommunicationAdaptor_Read(adaptor, service, characteristic, received, size, &error);
             Print("read", received, n, error);
 
             Module1.BleNoahLinkCommunicationAdaptor_Send(adaptor, 0x01, data, (uint)text.Length, &error);
@@ -89,7 +90,7 @@ internal static unsafe class Program
                 Console.WriteLine("send2 MTU: {0}", Module1.BleNoahLinkCommunicationAdaptor_Send2MTU(adaptor));
                 Module1.BleNoahLinkCommunicationAdaptor_Send2(adaptor, data, (uint)text.Length, &error);
                 Console.WriteLine("send2: {0}", error);
-                n = Module1.BleNoahLinkCommunicationAdaptor_Receive2(adaptor, received, 4096, &error);
+                n = Module1.BleNoahLinkCommunicationAdaptor_Receive2(adaptor, received, size, &error);
                 Print("receive2", received, n, error);
             }
         }
